@@ -568,16 +568,15 @@ namespace PCHealthChecker
         }
 
         /// <summary>
-        /// Builds its own timestamped name and writes UTF-8 to that relative path, so the file
-        /// lands in the current working directory. Failures are rethrown as Exception with an
-        /// Italian prefix.
+        /// Writes the report as UTF-8 to the path it is given, the one chosen in the save dialog.
+        /// Failures are rethrown as Exception with an Italian prefix.
         /// </summary>
-        public async Task SaveReportToFileAsync(string report)
+        public async Task SaveReportToFileAsync(string report, string filePath)
         {
             try
             {
-                var fileName = $"report_salute_pc_{DateTime.Now:yyyyMMdd_HHmmss}.txt";
-                await File.WriteAllTextAsync(fileName, report, Encoding.UTF8);
+                using var writer = new StreamWriter(filePath, false, Encoding.UTF8);
+                await writer.WriteAsync(report);
             }
             catch (Exception ex)
             {

@@ -110,8 +110,8 @@ namespace PCHealthChecker
                     var analyzer = new PCAnalyzer();
                     // The text written is the report this form was given, not the result of a new
                     // analysis.
-                    await analyzer.SaveReportToFileAsync(_report);
-                    MessageBox.Show($"Report salvato con successo in:\n{fileName}", "Successo", 
+                    await analyzer.SaveReportToFileAsync(_report, saveFileDialog.FileName);
+                    MessageBox.Show($"Report salvato con successo in:\n{saveFileDialog.FileName}", "Successo", 
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }
