@@ -34,19 +34,18 @@ namespace PCHealthChecker
             // The header is written before the sections start, so it always comes first.
             AddReportHeader();
 
-            // Run all analysis tasks concurrently for faster results
-            await Task.WhenAll(
-                AnalyzeDiskHealthAsync(),
-                AnalyzeSystemResourcesAsync(),
-                AnalyzeBatteryStatusAsync(),
-                AnalyzeOperatingSystemAsync(),
-                AnalyzeDriversAndDevicesAsync()
-            );
+            // Run the analysis sections one after another: all write to one report, so each
+            // section's lines stay under its own heading
+            await AnalyzeDiskHealthAsync();
+            await AnalyzeSystemResourcesAsync();
+            await AnalyzeBatteryStatusAsync();
+            await AnalyzeOperatingSystemAsync();
+            await AnalyzeDriversAndDevicesAsync();
 
             // Final summary
             AddFinalSummary();
 
-            // This runs only after WhenAll and the summary, so every section is included.
+            // This runs only after every section and the summary, so all of them are included.
             return _reportBuilder.ToString();
         }
 
@@ -84,7 +83,7 @@ namespace PCHealthChecker
                     // is printed instead.
                     _reportBuilder.AppendLine($"Dimensione: {(long.TryParse(size, out long sizeBytes) ? FormatBytes(sizeBytes) : size)}");
                     
-                    // Try to get SMART data (simulated for now)
+                    // Try to get SMART data
                     await AnalyzeSmartDataAsync(drive);
                     
                     _reportBuilder.AppendLine();
@@ -105,8 +104,6 @@ namespace PCHealthChecker
         {
             try
             {
-                // This would normally read actual SMART data
-                // For now, we'll simulate the process
                 var smartData = await GetSmartDataAsync(drive);
                 
                 if (smartData != null)
@@ -135,14 +132,44 @@ namespace PCHealthChecker
             }
         }
 
+        /// <summary>
+        /// Reads the drive's SMART attribute table through WMI. The MSStorageDriver_FailurePredictData
+        /// instance whose InstanceName begins with the drive's PNPDeviceID holds it in VendorSpecific:
+        /// from byte 2, entries of 12 bytes, byte 0 the attribute id, the raw value little-endian from
+        /// byte 5.
+        /// </summary>
         private async Task<Dictionary<string, int>?> GetSmartDataAsync(ManagementObject drive)
         {
-            // This is a simplified version - in reality, you would use WMI SMART queries
-            // or third-party libraries like CrystalDiskInfo
             try
             {
-                // Return null if SMART data is not available
-                return null;
+                return await Task.Run(() => {
+                    var pnpDeviceId = drive["PNPDeviceID"]?.ToString();
+                    if (string.IsNullOrEmpty(pnpDeviceId))
+                        return null;
+
+                    using var searcher = new ManagementObjectSearcher("root\\WMI", "SELECT * FROM MSStorageDriver_FailurePredictData");
+                    foreach (ManagementObject predictData in searcher.Get())
+                    {
+                        var instanceName = predictData["InstanceName"]?.ToString();
+                        if (instanceName == null || !instanceName.StartsWith(pnpDeviceId, StringComparison.OrdinalIgnoreCase)
+                            || !(predictData["VendorSpecific"] is byte[] vendorSpecific))
+                            continue;
+
+                        var smartData = new Dictionary<string, int>();
+                        for (int i = 2; i + 12 <= vendorSpecific.Length; i += 12)
+                        {
+                            // Attribute 5 is the reallocated sector count
+                            if (vendorSpecific[i] == 5)
+                            {
+                                smartData["ReallocatedSectors"] = BitConverter.ToInt32(vendorSpecific, i + 5);
+                            }
+                        }
+                        return smartData;
+                    }
+
+                    // Return null if SMART data is not available
+                    return null;
+                });
             }
             catch
             {
