@@ -117,7 +117,7 @@ namespace PCHealthChecker
                 }
                 
                 // ECG waveform
-                Pen ecgPen = new Pen(Color.Lime, 3);
+                using Pen ecgPen = new Pen(Color.Lime, 3);
                 PointF[] ecgPoints = GenerateECGWaveform();
                 // DrawLines joins the points in array order and needs at least two of them.
                 g.DrawLines(ecgPen, ecgPoints);

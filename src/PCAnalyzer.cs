@@ -423,6 +423,8 @@ namespace PCHealthChecker
                             Arguments = "/verifyonly",
                             UseShellExecute = false,
                             RedirectStandardOutput = true,
+                            // sfc writes UTF-16 when its output is redirected
+                            StandardOutputEncoding = Encoding.Unicode,
                             CreateNoWindow = true
                         }
                     };

@@ -98,7 +98,7 @@ namespace PCHealthChecker
                 // The yyyyMMdd_HHmmss stamp gives names that sort by time and change every second.
                 string fileName = $"report_salute_pc_{DateTime.Now:yyyyMMdd_HHmmss}.txt";
                 
-                var saveFileDialog = new SaveFileDialog
+                using var saveFileDialog = new SaveFileDialog
                 {
                     FileName = fileName,
                     Filter = "File di testo (*.txt)|*.txt|Tutti i file (*.*)|*.*",
