@@ -29,7 +29,7 @@ namespace PCHealthChecker
             this.lblStatus = new Label();
             this.progressBar = new ProgressBar();
             
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1!)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).BeginInit();
             this.SuspendLayout();
             
             // Form

@@ -431,9 +431,9 @@ namespace PCHealthChecker
                     process.Start();
                     // All output is read before WaitForExit so that a full output pipe cannot
                     // stall the child process.
-                    var output = process?.StandardOutput.ReadToEnd();
-                    process?.WaitForExit();
-                    return output ?? "";
+                    var output = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    return output;
                 });
 
                 // Only this exact English sentence counts as OK. Any other output, including a
