@@ -11,7 +11,7 @@ namespace PCHealthChecker
         /// These fields are nullable because they are assigned in InitializeComponent rather than
         /// at declaration, and the handlers below check them for null before use.
         /// </summary>
-        private PictureBox? pictureBox1;
+        private PictureBox? picECG;
         private Button? btnNext;
         private Label? lblStatus;
         private ProgressBar? progressBar;
@@ -24,12 +24,12 @@ namespace PCHealthChecker
 
         private void InitializeComponent()
         {
-            this.pictureBox1 = new PictureBox();
+            this.picECG = new PictureBox();
             this.btnNext = new Button();
             this.lblStatus = new Label();
             this.progressBar = new ProgressBar();
             
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.picECG)).BeginInit();
             this.SuspendLayout();
             
             // Form
@@ -40,11 +40,11 @@ namespace PCHealthChecker
             this.MaximizeBox = false;
             
             // PictureBox for ECG-style image
-            this.pictureBox1.Size = new Size(780, 400);
-            this.pictureBox1.Location = new Point(10, 10);
-            this.pictureBox1.BackColor = Color.Black;
-            this.pictureBox1.BorderStyle = BorderStyle.FixedSingle;
-            this.pictureBox1.Image = CreateECGImage();
+            this.picECG.Size = new Size(780, 400);
+            this.picECG.Location = new Point(10, 10);
+            this.picECG.BackColor = Color.Black;
+            this.picECG.BorderStyle = BorderStyle.FixedSingle;
+            this.picECG.Image = CreateECGImage();
             
             // Status label
             this.lblStatus.Text = "Clicca 'Avanti' per iniziare l'analisi dello stato del PC...";
@@ -72,12 +72,12 @@ namespace PCHealthChecker
             this.btnNext.Click += BtnNext_Click;
             
             // Add controls to form
-            this.Controls.Add(this.pictureBox1);
+            this.Controls.Add(this.picECG);
             this.Controls.Add(this.lblStatus);
             this.Controls.Add(this.progressBar);
             this.Controls.Add(this.btnNext);
             
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.picECG)).EndInit();
             this.ResumeLayout(false);
         }
         
@@ -87,7 +87,7 @@ namespace PCHealthChecker
         }
         
         /// <summary>
-        /// The bitmap is 780x400, the same size as pictureBox1, so it is shown without scaling. The
+        /// The bitmap is 780x400, the same size as picECG, so it is shown without scaling. The
         /// grid is drawn every 20 px under the waveform and the text.
         /// </summary>
         private Bitmap CreateECGImage()
